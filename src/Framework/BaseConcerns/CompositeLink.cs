@@ -129,7 +129,7 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
     /// <summary>
     /// Owning one-to-one link; CompositeStrategy makes the assigned value a child of this master.
     /// </summary>
-    internal class CompositeLink<T> : OneBase<T> where T : class
+    internal class CompositeLink<T> : OneBase<T>, IComposite where T : class
     {
         public CompositeLink(IUnitOfWorkConcern master) : base(master) { }
         protected override void SetStrategy()
@@ -147,6 +147,14 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
             {
                 SetValue(value);
             }
+        }
+
+        /// <summary>
+        /// Clears the link so the child can be moved to another master.
+        /// </summary>
+        void IComposite.RemoveForRelocate(object child)
+        {
+            SetValue((T)null);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
@@ -66,6 +67,11 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
             return new ModelConfigurationException(message);
         }
 
+        public static ModelConfigurationException ModelConfigurationInvalid(IEnumerable<string> faults)
+        {
+            return new ModelConfigurationException("The model is not valid:\r\n" + string.Join("\r\n", faults));
+        }
+
         public static InvalidOperationException ListLoadTypeMismatch(string typeNameInList, Type typeToLoad)
         {
             return new InvalidOperationException("Could not load the type '" + typeToLoad.Name + "' from the filesystem because the stored type does not match ('" + typeNameInList + "').");
@@ -74,6 +80,11 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
         public static InvalidOperationException ListLoadFieldMismatch(string fieldNameInList, Type typeToLoad)
         {
             return new InvalidOperationException("Could not load the type '" + typeToLoad.Name + "' from the filesystem because the stored field '" + fieldNameInList + "' is not a member of that type.");
+        }
+
+        public static NotSupportedException DataFieldTypeNotSupported(FieldInfo field)
+        {
+            return new NotSupportedException("The data field '" + field.Name + "' of the type '" + field.DeclaringType.Name + "' is of the type '" + field.FieldType.Name + "', which cannot be stored.");
         }
 
         public static ModelConfigurationException EntitySyncNull(PropertyInfo entitySyncProperty)
@@ -119,6 +130,11 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
         public static InvalidOperationException TransactionRolledBack()
         {
             return new InvalidOperationException("Cannot perform the operation because the transaction because it is rolled back.");
+        }
+
+        public static InvalidOperationException ValidationRuleBroken(string ruleKey, string message)
+        {
+            return new InvalidOperationException("The validation rule '" + ruleKey + "' is broken: " + message);
         }
 
         public static InvalidOperationException EntityAlreadyInserted(object entity)

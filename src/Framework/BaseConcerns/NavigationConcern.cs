@@ -8,6 +8,7 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
         //The method we can use to set the value, used when adding an entity to a composite.
         //We need the concern here beccause during proxy creation the entity does not have it's entitysync set, so we can't access it through the entity.
         private Action<IUnitOfWorkConcern> _setMasterRefValueMethod;
+        private Func<IUnitOfWorkConcern> _getMasterRefValueMethod;
 
         internal NavigationConcern()
         {
@@ -52,7 +53,12 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
             return OneBases[entity.GetType().BaseType];
         }
 
-        internal Func<IUnitOfWorkConcern> GetMasterRefValueMethod { get; set; }
+        internal Func<IUnitOfWorkConcern> GetMasterRefValueMethod
+        {
+            // An entity type without master reference has no master.
+            get { return _getMasterRefValueMethod ?? (() => null); }
+            set { _getMasterRefValueMethod = value; }
+        }
 
         internal Action<IUnitOfWorkConcern> SetMasterRefValueMethod
         {

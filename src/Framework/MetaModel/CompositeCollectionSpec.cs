@@ -15,6 +15,7 @@ namespace Zalsabex.ObjectLounge.Framework.MetaModel
         {
             CompositeCollectionProperty = compositeCollectionProperty;
             EntityType = CompositeCollectionProperty.PropertyType.GetGenericArguments().Single();
+            ValidateCompositionPropertySetterPresent();
         }
 
         public PropertyInfo CompositeCollectionProperty { get; private set; }

@@ -104,6 +104,14 @@ namespace Zalsabex.ObjectLounge.Framework.Transactions
             }
         }
 
+        /// <summary>
+        /// True while the transaction holds the write slot.
+        /// </summary>
+        internal bool IsWriting(Transaction transaction)
+        {
+            return _currentWritingTransaction == transaction;
+        }
+
         internal void HandlePropertyWriteRequest(Action del)
         {
             AssertRunning();

@@ -1,0 +1,62 @@
+// Stand-in for SQL Server Compact (System.Data.SqlServerCe), which is not available on this machine: it hands each call on to SQLite through Mono.Data.Sqlite.
+using Mono.Data.Sqlite;
+
+namespace System.Data.SqlServerCe
+{
+    /// <summary>
+    /// A SQL command; its text is passed to SQLite unchanged.
+    /// </summary>
+    public sealed class SqlCeCommand : IDisposable
+    {
+        private readonly SqliteCommand _command;
+        private readonly SqlCeParameterCollection _parameters;
+        private SqlCeTransaction _transaction;
+
+        internal SqlCeCommand(SqliteCommand command)
+        {
+            _command = command;
+            _parameters = new SqlCeParameterCollection(command.Parameters);
+        }
+
+        public string CommandText
+        {
+            get { return _command.CommandText; }
+            set { _command.CommandText = value; }
+        }
+
+        public SqlCeTransaction Transaction
+        {
+            get { return _transaction; }
+            set
+            {
+                _transaction = value;
+                _command.Transaction = value == null ? null : value.Inner;
+            }
+        }
+
+        public SqlCeParameterCollection Parameters
+        {
+            get { return _parameters; }
+        }
+
+        public int ExecuteNonQuery()
+        {
+            return _command.ExecuteNonQuery();
+        }
+
+        public object ExecuteScalar()
+        {
+            return _command.ExecuteScalar();
+        }
+
+        public SqlCeDataReader ExecuteReader()
+        {
+            return new SqlCeDataReader(_command.ExecuteReader());
+        }
+
+        public void Dispose()
+        {
+            _command.Dispose();
+        }
+    }
+}
