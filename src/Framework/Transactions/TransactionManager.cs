@@ -183,8 +183,9 @@ namespace Zalsabex.ObjectLounge.Framework.Transactions
             lock (_waitingTransactions)
             {
                 // Freeing the slot lets the monitor thread pass writing to the next queued unit on
-                // its next pass.
-                _currentWritingTransaction = null;
+                // its next pass; a unit that never wrote leaves the slot to its holder.
+                if (_currentWritingTransaction == transaction)
+                    _currentWritingTransaction = null;
             }
         }
 
@@ -199,7 +200,8 @@ namespace Zalsabex.ObjectLounge.Framework.Transactions
 
             lock (_waitingTransactions)
             {
-                _currentWritingTransaction = null;
+                if (_currentWritingTransaction == transaction)
+                    _currentWritingTransaction = null;
             }
         }
 
