@@ -16,6 +16,12 @@ namespace Zalsabex.ObjectLounge.Tests
 
         [EntityCollection]
         public virtual ICollection<Product> Products { get; set; }
+
+        [EntityCollection]
+        public virtual ICollection<Address> Addresses { get; set; }
+
+        [EntityCollection]
+        public virtual ICollection<Note> Notes { get; set; }
     }
 
     [Identity("_id")]
@@ -37,6 +43,12 @@ namespace Zalsabex.ObjectLounge.Tests
 
         [Composition]
         public virtual ICollection<Order> Orders { get; set; }
+
+        [Composition]
+        public virtual Address Address { get; set; }
+
+        [Composition]
+        public virtual ICollection<Note> Notes { get; set; }
 
         [ApplicationContext]
         public virtual ShopContext Context { get; set; }
@@ -128,6 +140,9 @@ namespace Zalsabex.ObjectLounge.Tests
             set { _weight = value; }
         }
 
+        [Aggregation]
+        public virtual Order LastOrder { get; set; }
+
         [ValidationRule(ThrowException = true)]
         public virtual ValidationResult PriceIsNotNegative()
         {
@@ -135,5 +150,23 @@ namespace Zalsabex.ObjectLounge.Tests
                 ? new ValidationResult(ValidationResultStates.Failure, "A price cannot be negative.")
                 : new ValidationResult(ValidationResultStates.Success);
         }
+    }
+
+    [Identity("_id")]
+    public class Address
+    {
+        [DataField]
+        protected Guid _id = Guid.NewGuid();
+
+        [MasterRef]
+        public virtual Customer Customer { get; protected set; }
+    }
+
+    // A child without master reference.
+    [Identity("_id")]
+    public class Note
+    {
+        [DataField]
+        protected Guid _id = Guid.NewGuid();
     }
 }

@@ -141,7 +141,7 @@ namespace Zalsabex.ObjectLounge.Tests
     [Identity("_id")]
     internal class HiddenEntity
     {
-        public System.Guid _id;
+        public System.Guid _id = System.Guid.Empty;
     }
 
     [Identity("_id")]
