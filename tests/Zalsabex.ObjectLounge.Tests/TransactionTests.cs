@@ -118,15 +118,19 @@ namespace Zalsabex.ObjectLounge.Tests
         [Fact]
         public void ASecondWriterWaitsForTheFirstToEnd()
         {
-            var shop = new ShopEngine(new RecordingSyncProvider());
+            var provider = new RecordingSyncProvider();
+            var shop = new ShopEngine(provider);
             var ann = shop.AddCustomer("Ann");
             var bob = shop.AddCustomer("Bob");
+            var commits = provider.Commits.Count;
 
             var first = shop.Transactions.BeginTransaction();
             ann.Name = "Anne";
 
-            // A transaction that only reads ends without freeing the first one's write slot.
+            // A transaction that only reads ends without freeing the first one's write slot or
+            // committing its changes.
             RunOnOtherThread(() => shop.Transactions.BeginTransaction().Commit());
+            Assert.Equal(commits, provider.Commits.Count);
 
             var written = new ManualResetEvent(false);
             var writer = new Thread(() => shop.Transactions.ExecuteTransaction(() =>
@@ -141,6 +145,7 @@ namespace Zalsabex.ObjectLounge.Tests
             Assert.True(written.WaitOne(5000));
             writer.Join();
             Assert.Equal("Bobby", bob.Name);
+            Assert.True(ShopEngine.Holds(provider.Commits[commits].Updated, ann));
         }
 
         private static T ReadOnOtherThread<T>(Func<T> read)
