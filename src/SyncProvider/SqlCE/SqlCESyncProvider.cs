@@ -76,10 +76,11 @@ namespace Zalsabex.ObjectLounge.SyncProvider.SqlCE
             var typesByName = _entitySpecs.Keys.ToDictionary(it => it.FullName);
             linker.Link(entities.Select(entity =>
             {
-                var relationshipHolders = targets.ContainsKey(entity.KeyManagementConcern.EntityID)
-                    ? targets[entity.KeyManagementConcern.EntityID].GroupBy(it => it.Key).Select(it => new RelationshipHolder(GetTargetType(typesByName, it.Key, entity), it.Select(target => target.Value).ToArray())).ToArray()
-                    : new RelationshipHolder[0];
-                return new EntityRelationship(entity, relationshipHolders);
+                List<KeyValuePair<string, Guid>> entityTargets;
+                if (!targets.TryGetValue(entity.KeyManagementConcern.EntityID, out entityTargets))
+                    return new EntityRelationship(entity, new RelationshipHolder[0]);
+                return new EntityRelationship(entity, entityTargets.GroupBy(it => it.Key)
+                    .Select(it => new RelationshipHolder(GetTargetType(typesByName, it.Key, entity), it.Select(target => target.Value).ToArray())).ToArray());
             }).ToArray());
         }
 
