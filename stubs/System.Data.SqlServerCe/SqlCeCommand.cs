@@ -1,4 +1,4 @@
-// Stand-in for SQL Server Compact (System.Data.SqlServerCe), which is not available on this machine: it hands each call on to SQLite through Mono.Data.Sqlite.
+// Stand-in for SQL Server Compact (System.Data.SqlServerCe), which has no package for Mono: it hands each call on to SQLite through Mono.Data.Sqlite.
 using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
@@ -10,7 +10,6 @@ namespace System.Data.SqlServerCe
     {
         private readonly SqliteCommand _command;
         private readonly SqlCeParameterCollection _parameters;
-        private SqlCeTransaction _transaction;
 
         internal SqlCeCommand(SqliteCommand command)
         {
@@ -20,18 +19,12 @@ namespace System.Data.SqlServerCe
 
         public string CommandText
         {
-            get { return _command.CommandText; }
             set { _command.CommandText = value; }
         }
 
         public SqlCeTransaction Transaction
         {
-            get { return _transaction; }
-            set
-            {
-                _transaction = value;
-                _command.Transaction = value == null ? null : value.Inner;
-            }
+            set { _command.Transaction = value == null ? null : value.Inner; }
         }
 
         public SqlCeParameterCollection Parameters

@@ -1,4 +1,4 @@
-// Stand-in for SQL Server Compact (System.Data.SqlServerCe), which is not available on this machine: it hands each call on to SQLite through Mono.Data.Sqlite.
+// Stand-in for SQL Server Compact (System.Data.SqlServerCe), which has no package for Mono: it hands each call on to SQLite through Mono.Data.Sqlite.
 using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe

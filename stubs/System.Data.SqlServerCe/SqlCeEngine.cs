@@ -1,5 +1,4 @@
-// Stand-in for SQL Server Compact (System.Data.SqlServerCe), which is not available on this machine: it hands each call on to SQLite through Mono.Data.Sqlite.
-using System.IO;
+// Stand-in for SQL Server Compact (System.Data.SqlServerCe), which has no package for Mono: it hands each call on to SQLite through Mono.Data.Sqlite.
 using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
@@ -13,28 +12,16 @@ namespace System.Data.SqlServerCe
 
         public SqlCeEngine(string connectionString)
         {
-            if (connectionString == null)
-            {
-                throw new ArgumentNullException(nameof(connectionString));
-            }
-
             _connectionString = connectionString;
         }
 
         /// <summary>
         /// Creates the empty database file named by the connection string's Data Source.
-        /// Refuses to overwrite an existing file.
         /// </summary>
         public void CreateDatabase()
         {
-            string path = SqlCeConnection.GetDataSource(_connectionString);
-            if (File.Exists(path))
-            {
-                throw new InvalidOperationException("The database file already exists: " + path);
-            }
-
             // SQLite treats a zero-length file as an empty database.
-            SqliteConnection.CreateFile(path);
+            SqliteConnection.CreateFile(SqlCeConnection.GetDataSource(_connectionString));
         }
 
         public void Dispose()
