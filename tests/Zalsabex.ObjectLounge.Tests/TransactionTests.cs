@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -146,6 +147,35 @@ namespace Zalsabex.ObjectLounge.Tests
             writer.Join();
             Assert.Equal("Bobby", bob.Name);
             Assert.True(ShopEngine.Holds(provider.Commits[commits].Updated, ann));
+        }
+
+        [Fact]
+        public void OtherThreadsRollbacksLeaveTheWritesOfTheWriterToItsOwnRollback()
+        {
+            var shop = new ShopEngine(new RecordingSyncProvider());
+            var customers = Enumerable.Range(0, 500).Select(it => shop.Engine.CreateInstance<Customer>()).ToArray();
+            var stop = new ManualResetEvent(false);
+            var others = Enumerable.Range(0, 3).Select(it => new Thread(() =>
+            {
+                while (!stop.WaitOne(0))
+                    shop.Transactions.BeginTransaction().Rollback();
+            })).ToList();
+            others.ForEach(it => it.Start());
+
+            // While other threads roll back units that only read, each round's writes must
+            // still be put back by its own rollback.
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 1000 && customers.All(it => it.Name == null))
+            {
+                var transaction = shop.Transactions.BeginTransaction();
+                foreach (var customer in customers)
+                    customer.Name = "Ann";
+                transaction.Rollback();
+            }
+            stop.Set();
+            others.ForEach(it => it.Join());
+
+            Assert.All(customers, it => Assert.Null(it.Name));
         }
 
         private static T ReadOnOtherThread<T>(Func<T> read)

@@ -27,7 +27,8 @@ namespace Zalsabex.ObjectLounge.Framework.Transactions
 
         public IEnumerable<Transaction> Transactions { get { return _transactions; } }
 
-        private bool _isRollingBack;
+        // Per thread, so a rollback does not make another thread's writes skip shadow storage.
+        private readonly ThreadLocal<bool> _isRollingBack = new ThreadLocal<bool>();
 
         public Transaction CurrentTransaction
         {
@@ -46,19 +47,19 @@ namespace Zalsabex.ObjectLounge.Framework.Transactions
 
         public bool IsRollingBack
         {
-            get { return _isRollingBack; }
+            get { return _isRollingBack.Value; }
             set
             {
                 // Only a false-to-true change raises RollingBack; every other assignment,
                 // including setting true twice, raises RolledBack.
-                if (_isRollingBack == false && value == true)
+                if (_isRollingBack.Value == false && value == true)
                 {
-                    _isRollingBack = value;
+                    _isRollingBack.Value = value;
                     OnRollingBack();
                 }
                 else
                 {
-                    _isRollingBack = value;
+                    _isRollingBack.Value = value;
                     OnRolledBack();
                 }
             }
@@ -117,20 +118,22 @@ namespace Zalsabex.ObjectLounge.Framework.Transactions
             AssertRunning();
 
             var flag = false;
+            // Looked up before the queue lock, as a rollback takes the two locks the other way.
+            var currentTransaction = CurrentTransaction;
 
             lock (_waitingTransactions)
             {
                 // A unit already holding the write slot runs its write inline; otherwise it queues
                 // itself and blocks until the monitor thread hands it the slot. Comparing under
                 // this lock keeps the check and the enqueue atomic with respect to the monitor.
-                if (_currentWritingTransaction == CurrentTransaction)
+                if (_currentWritingTransaction == currentTransaction)
                 {
                     del();
                 }
                 else
                 {
                     flag = true;
-                    _waitingTransactions.Enqueue(CurrentTransaction);
+                    _waitingTransactions.Enqueue(currentTransaction);
                 }
             }
 
