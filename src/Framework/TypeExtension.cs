@@ -57,7 +57,8 @@ namespace Zalsabex.ObjectLounge.Framework
                 }
             }
 
-            return me1.IsSubclassOf(t1) || me1 == t1;
+            // A closed generic base never equals the open definition, so the base is compared in turn.
+            return me1.IsSubclassOf(t1) || me1 == t1 || (ignoreGeneric && me1.BaseType != null && me1.BaseType.IsType(t1, true));
         }
 
         /// <summary>

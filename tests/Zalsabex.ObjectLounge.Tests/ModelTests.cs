@@ -1,6 +1,8 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using Xunit;
+using Zalsabex.ObjectLounge.Framework;
 
 namespace Zalsabex.ObjectLounge.Tests
 {
@@ -41,6 +43,12 @@ namespace Zalsabex.ObjectLounge.Tests
             Assert.Contains("'WrongContextEntity' is of type 'MendedContext', but the application context is of type 'BrokenSpecsContext'", message);
             Assert.Contains("'TwoContextsEntity' has more than one property marked with ApplicationContextAttribute", message);
             Assert.Contains("'_missing' named by 'MissingIdentityFieldEntity'", message);
+        }
+
+        [Fact]
+        public void IgnoringGenericsMatchesAGenericBaseClass()
+        {
+            Assert.True(typeof(ObservableCollection<int>).IsType(typeof(Collection<string>), true));
         }
     }
 
