@@ -139,7 +139,7 @@ namespace Zalsabex.ObjectLounge.Framework.Transactions
 
             if (flag)
             {
-                CurrentTransaction.StartWritingEvent.WaitOne();
+                currentTransaction.StartWritingEvent.WaitOne();
                 del();
             }
         }
