@@ -73,12 +73,12 @@ namespace Zalsabex.ObjectLounge.Framework.Validation
             OnPropertyChanged("IsValid");
         }
 
-        internal void OnPropertyChanging(string propertyName, object newValue, object oldVvalue)
+        internal void OnPropertyChanging(string propertyName, object newValue, object oldValue)
         {
 
         }
 
-        internal void OnPropertyChanged(string propertyName, object newValue, object oldVvalue)
+        internal void OnPropertyChanged(string propertyName, object newValue, object oldValue)
         {
             // Every property change reruns all rules of the entity, whatever the property.
             TriggerRules(propertyName);
