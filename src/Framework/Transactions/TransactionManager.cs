@@ -117,7 +117,7 @@ namespace Zalsabex.ObjectLounge.Framework.Transactions
         {
             AssertRunning();
 
-            var flag = false;
+            var mustWait = false;
             // Looked up before the queue lock, as a rollback takes the two locks the other way.
             var currentTransaction = CurrentTransaction;
 
@@ -132,12 +132,12 @@ namespace Zalsabex.ObjectLounge.Framework.Transactions
                 }
                 else
                 {
-                    flag = true;
+                    mustWait = true;
                     _waitingTransactions.Enqueue(currentTransaction);
                 }
             }
 
-            if (flag)
+            if (mustWait)
             {
                 currentTransaction.StartWritingEvent.WaitOne();
                 del();
