@@ -64,7 +64,7 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
         {
             // Falls back to a no-op delegate, so callers never need to check for null before
             // invoking.
-            get { return _setMasterRefValueMethod ?? ((Action<IUnitOfWorkConcern>)((concern) => { })); }
+            get { return _setMasterRefValueMethod ?? (concern => { }); }
             set { _setMasterRefValueMethod = value; }
         }
     }

@@ -86,7 +86,7 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
         public new T GetValue()
         {
             IUnitOfWorkConcern value = base.GetValue();
-            return (value == null) ? null : (T)base.GetValue();
+            return (value == null) ? null : (T)value;
         }
 
         public void SetValue(T value)
