@@ -58,16 +58,15 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
             if (willBeInDB && _master != null)
                 _master.ChangeTrackingConcern.MarkForUpdate();
 
-            var childChangeTrackingconcern = child.ChangeTrackingConcern;
             // Same flip-only rule as StateChange.
             if (willBeInDB)
             {
-                if (!childChangeTrackingconcern.WillBeInDB)
-                    childChangeTrackingconcern.MarkForInsert();
+                if (!child.ChangeTrackingConcern.WillBeInDB)
+                    child.ChangeTrackingConcern.MarkForInsert();
             }
             else
             {
-                if (childChangeTrackingconcern.WillBeInDB)
+                if (child.ChangeTrackingConcern.WillBeInDB)
                     child.ChangeTrackingConcern.MarkForDelete();
             }
         }
@@ -105,10 +104,10 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
             // grows with those entity counts.
             foreach (var parentAggregateType in (from it in _entityContext.ModelSpec.EntitySpecs where it.Value.AggregateLinks.Any(it2 => it2.EntityType == childType) select it.Key))
             {
-                foreach (var dependentChild in (IEnumerable<IUnitOfWorkConcern>)_entityContext.GetEntityCollection(parentAggregateType))
+                foreach (var aggregatingEntity in _entityContext.GetEntityCollection(parentAggregateType))
                 {
-                    OneBase someChild = dependentChild.NavigationConcern.GetOneBaseForEntityType(child);
-                    if (someChild.HasValue(child))
+                    OneBase aggregateLink = aggregatingEntity.NavigationConcern.GetOneBaseForEntityType(child);
+                    if (aggregateLink.HasValue(child))
                         throw new StateException("Cannot remove child because it is used in an aggregation.");
                 }
             }
