@@ -17,9 +17,7 @@ namespace Zalsabex.ObjectLounge.Framework.BaseConcerns
 
             var typeName = entity != null ? entity.GetType().Name : "UNDEFINED";
 
-            var result = idString + "(" + typeName + ")";
-
-            return result;
+            return idString + "(" + typeName + ")";
         }
 
         /// <summary>

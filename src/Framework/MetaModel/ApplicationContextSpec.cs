@@ -56,12 +56,10 @@ namespace Zalsabex.ObjectLounge.Framework.MetaModel
         private IEnumerable<PropertyInfo> GetContextCollectionProperties()
         {
             // Non-public instance properties count too; static properties are ignored.
-            var collectionProperties = from it in ContextType.GetProperties(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
-                                       let attribute = it.GetCustomAttributes(typeof (EntityCollectionAttribute), true).FirstOrDefault()                                       
-                                       where attribute != null
-                                       select it;
-
-            return collectionProperties;
+            return from it in ContextType.GetProperties(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
+                   let attribute = it.GetCustomAttributes(typeof (EntityCollectionAttribute), true).FirstOrDefault()
+                   where attribute != null
+                   select it;
         }
     }
 }

@@ -666,8 +666,7 @@ namespace Zalsabex.ObjectLounge.Framework.Proxy
         }
       }
 
-      CompilerResults results;
-      results = provider.CompileAssemblyFromSource(parms, code);
+      CompilerResults results = provider.CompileAssemblyFromSource(parms, code);
       Directory.Delete(outputFolder, true);
       if (results.Errors.HasErrors)
       {
