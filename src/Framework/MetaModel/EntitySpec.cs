@@ -197,21 +197,21 @@ namespace Zalsabex.ObjectLounge.Framework.MetaModel
             {
                 // Passing true returns non-public accessors as well; a property lacking a getter
                 // or setter skips that check.
-                var pigm = pi.GetGetMethod(true);
+                var getMethod = pi.GetGetMethod(true);
 
-                if (pigm != null)
+                if (getMethod != null)
                 {
-                    if (!pigm.IsVirtual)
+                    if (!getMethod.IsVirtual)
                     {
                         _errorManager.PropertyIsNotVirtualOrProtected(pi, ClassType, true);
                     }
                 }
 
-                var pism = pi.GetSetMethod(true);
+                var setMethod = pi.GetSetMethod(true);
 
-                if (pism != null)
+                if (setMethod != null)
                 {
-                    if (!pism.IsVirtual)
+                    if (!setMethod.IsVirtual)
                     {
                         _errorManager.PropertyIsNotVirtualOrProtected(pi, ClassType, false);
                     }
